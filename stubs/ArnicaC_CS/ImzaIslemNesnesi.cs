@@ -183,7 +183,7 @@ namespace ArnicaC_CS
             try
             {
                 girisler[slot] = KarttakiDosyalar(slot).Select(d => PrivateKeyFactory.DecryptKey(pin.ToCharArray(),
-                    new PemReader(File.OpenText(Path.ChangeExtension(d, ".key"))).ReadPemObject().Content)).ToArray();
+                    new PemReader(new StringReader(File.ReadAllText(Path.ChangeExtension(d, ".key")))).ReadPemObject().Content)).ToArray();
                 return 11;
             }
             catch (Exception)
