@@ -43,7 +43,7 @@ namespace JalbeTro
                 // Çalışma dizininde bulunan akilli kart kütüphaneleri
                 String[] cryptokitleri = new String[]{"akisp11.dll", "eTPKCS11.dll", "siecap11.dll", "kpkcs11hash.dll", "gclib.dll", "iidp11.dll", "aetpkss1.dll"};
 
-                TextWriter tw = new StreamWriter(new FileStream(getUserHomeDirectory() + @"\sertifikalistesi.txt", FileMode.Create, FileAccess.Write), Encoding.UTF8);
+                using TextWriter tw = new StreamWriter(new FileStream(getUserHomeDirectory() + @"\sertifikalistesi.txt", FileMode.Create, FileAccess.Write), Encoding.UTF8);
 
                 // tüm eshs sertifikalarını yükle
                 int lRetVal = 0;
@@ -181,6 +181,7 @@ namespace JalbeTro
                             tw.WriteLine(str);
                         }
                     }
+                    lRetVal = imzaIslemNesnesi.akilliKartOturumuKapat(x);
                 }
 
 
@@ -196,8 +197,8 @@ namespace JalbeTro
                     Console.WriteLine(yazi3);
                 }
                 
-                // The list file is closed only on this path; an early return or an exception
-                // leaves the writer unclosed.
+                // The using declaration also closes the list file on an early return or an
+                // exception.
                 tw.Close();
 
 
@@ -207,6 +208,7 @@ namespace JalbeTro
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
+                imzasonucolustur("HATA:" + e.Message);
             }
 
 
@@ -284,7 +286,7 @@ namespace JalbeTro
 
                 // z. sertifika numarası işlem yapılan sertifika index'i olur
                 // x. kart okuyucu numarası işlem yapılan kart sloda bulunmaktadır
-                int z = 0; 
+                int z = -1; 
                 int x = 0;
                 int lCertCount = 0;
 
@@ -345,9 +347,8 @@ namespace JalbeTro
                         X509Certificate x509 = x509Parser.ReadCertificate(sertifikaDER);
 
                         ArnicaC_CS.SertifikaBilgiNesnesi sertifika = new ArnicaC_CS.SertifikaBilgiNesnesi(sertifikaDER);
-                        // If no certificate on any slot matches TCNo, x and z keep their initial
-                        // value 0, so signing goes on with slot 0, certificate 0 rather than
-                        // stopping here.
+                        // If no certificate on any slot matches TCNo, z stays -1 and signing
+                        // stops after the search.
                         if (sertifika.sertifikaSahibiTCKNAl() == TCNo)
                         {
                             // ilgili sertifika kartta bulundu ise z ve x değerlerin set edilmesi
@@ -365,7 +366,12 @@ namespace JalbeTro
                     lRetVal = imzaIslemNesnesi.akilliKartOturumuKapat(x);
                 }
 
-
+                if (z == -1)
+                {
+                    Console.WriteLine("Kartta TC numarasına ait sertifika bulunamadı");
+                    imzasonucolustur("HATA:Kartta TC numarasına ait sertifika bulunamadı");
+                    return;
+                }
 
                 lRetVal = imzaIslemNesnesi.akilliKartOturumuAc(x);
                 if (lRetVal != 11)
@@ -429,9 +435,8 @@ namespace JalbeTro
 
 
 
-                // Revocation is checked online only when the fifth argument is exactly "OCSP"; the
-                // result is printed but never stops signing, so a non-66 answer still leads to a
-                // signature.
+                // Revocation is checked online only when the fifth argument is exactly "OCSP"; any
+                // answer other than 66 (good) stops signing.
                 if (OCSP == "OCSP")
                 {
                     int lOsspRetVal = imzaIslemNesnesi.akilliKarttakiSertifikaOCSPSorgusuYap(x, z);
@@ -442,6 +447,9 @@ namespace JalbeTro
                     else
                     {
                         Console.WriteLine("OCSP sonuc = " + lOsspRetVal.ToString());
+                        imzasonucolustur("HATA:Sertifika OCSP kontrolüne göre geçerli değil, OCSP sonuc = " + lOsspRetVal.ToString());
+                        lRetVal = imzaIslemNesnesi.akilliKartOturumuKapat(x);
+                        return;
                     }
                 }
                 // The PIN is sent only after validity and qualification checks pass, so a rejected
@@ -468,13 +476,14 @@ namespace JalbeTro
                     Console.WriteLine("İmza oluşturulamadı");
                     Console.WriteLine("Hata detay no : " + imzaIslemNesnesi.hataDetayNumarasiAl());
                     imzasonucolustur("HATA:İmza oluşturulamadı");
+                    lRetVal = imzaIslemNesnesi.akilliKartOturumuKapat(x);
+                    return;
                 }
 
                 // imzayı kendi içerisinde doğrula (bytearray kullanarak)
                 DogrulamaNesnesi.dizindenKokleriYukle(root_dizini);
                 // The signed bytes are verified again against the roots loaded from the root
-                // folder; signedData is null when creation failed, and that path still reaches
-                // this call.
+                // folder; a failed creation has returned above.
                 SonucBilgileri retSonuc = DogrulamaNesnesi.imzaDogrula(signedData);
 
                 // A result of 0 is the only value taken as a valid signature; the status file is
@@ -497,7 +506,7 @@ namespace JalbeTro
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
- 
+                throw;
             }
             finally
             {

@@ -92,9 +92,12 @@ namespace JalbeTro.Tests
         [InlineData("yok.txt", "10000000146", Pin, "HATA: Dosya bulunamadı: ")]
         [InlineData("belge.txt", "10000000146", "654321", "HATA:Karta PIN ile login başarısız")]
         [InlineData("belge.txt", "20000000146", Pin, "HATA:İşlem yapılan sertifika NİTELİKLİ değil!")]
+        [InlineData("belge.txt", "30000000146", Pin, "HATA:Kartta TC numarasına ait sertifika bulunamadı")]
         public void Imzala_HataYollari(string girdi, string tckn, string pin, string durum)
         {
             Hazirla(KartSertifikasi("10000000146", "AYŞE YILMAZ"), KartSertifikasi("20000000146", "NİTELİKSİZ", nitelikli: false));
+            // Tek okuyucu: TCKN eşleşmediğinde slot 0'ın oturumu açık kalır ve imzaya varılabilir.
+            Directory.Delete(Path.Combine(Dizin, "okuyucular", "ACS ACR39U 01"));
 
             eimza.CADES_Imzala(Path.Combine(Dizin, girdi), Cikti, tckn, pin, "");
 
@@ -102,10 +105,20 @@ namespace JalbeTro.Tests
             Assert.False(File.Exists(Cikti));
         }
 
+        [Fact]
+        public void Imzala_CiktiYazilamazsaHataYazar()
+        {
+            Hazirla(KartSertifikasi("10000000146", "AYŞE YILMAZ"));
+
+            Assert.Throws<DirectoryNotFoundException>(() => eimza.CADES_Imzala(Girdi, Path.Combine(Dizin, "yok", "belge.p7s"), "10000000146", Pin, ""));
+
+            Assert.StartsWith("HATA:System.IO.DirectoryNotFoundException", Durum());
+        }
+
         [Theory]
-        [InlineData(false, "Sertifika OCSP kontrolüne göre geçerli")]
-        [InlineData(true, "OCSP sonuc = 67")]
-        public void Imzala_OcspSorgusu(bool iptalEdildi, string beklenen)
+        [InlineData(false, "Sertifika OCSP kontrolüne göre geçerli", "OK:İmza başarılı")]
+        [InlineData(true, "OCSP sonuc = 67", "HATA:Sertifika OCSP kontrolüne göre geçerli değil, OCSP sonuc = 67")]
+        public void Imzala_OcspSorgusu(bool iptalEdildi, string beklenen, string durum)
         {
             TcpListener bosPort = new TcpListener(IPAddress.Loopback, 0);
             bosPort.Start();
@@ -136,7 +149,8 @@ namespace JalbeTro.Tests
             }
 
             Assert.Contains(beklenen, konsol.ToString());
-            Assert.Equal("OK:İmza başarılı", Durum());
+            Assert.Equal(durum, Durum());
+            Assert.Equal(!iptalEdildi, File.Exists(Cikti));
         }
 
         static string Program(string proje, string ad)
