@@ -47,8 +47,8 @@ namespace JalbeTro
 
                 // tüm eshs sertifikalarını yükle
                 int lRetVal = 0;
-                DirectoryInfo rootDirecoriInfo = new DirectoryInfo(@root_dizini);
-                FileInfo[] cerPlusInfo = rootDirecoriInfo.GetFiles("*.crt");
+                DirectoryInfo rootDirectoryInfo = new DirectoryInfo(@root_dizini);
+                FileInfo[] cerPlusInfo = rootDirectoryInfo.GetFiles("*.crt");
                 for (int i = 0; i < cerPlusInfo.Length; i++)
                 {
                     lRetVal = imzaIslemNesnesi.eshsSertifikasiYukle(File.ReadAllBytes(cerPlusInfo[i].FullName));
@@ -215,7 +215,7 @@ namespace JalbeTro
         }
 
 
-        public static void CADES_Imzala_SignExternallFile(String inputfilename, String outputfilename, String TCNo, String PinKodu, String OCSP)
+        public static void CADES_Imzala_SignExternalFile(String inputfilename, String outputfilename, String TCNo, String PinKodu, String OCSP)
         {
             ImzaIslemNesnesi imzaIslemNesnesi = new ImzaIslemNesnesi();
             int usedSlotIndex = 0;
@@ -232,8 +232,8 @@ namespace JalbeTro
 
                 // tüm eshs sertifikalarını yükle
                 int lRetVal = 0;
-                DirectoryInfo rootDirecoriInfo = new DirectoryInfo(@root_dizini);
-                FileInfo[] cerPlusInfo = rootDirecoriInfo.GetFiles("*.crt");
+                DirectoryInfo rootDirectoryInfo = new DirectoryInfo(@root_dizini);
+                FileInfo[] cerPlusInfo = rootDirectoryInfo.GetFiles("*.crt");
                 for (int i = 0; i < cerPlusInfo.Length; i++)
                 {
                     lRetVal = imzaIslemNesnesi.eshsSertifikasiYukle(File.ReadAllBytes(cerPlusInfo[i].FullName));
@@ -439,15 +439,15 @@ namespace JalbeTro
                 // answer other than 66 (good) stops signing.
                 if (OCSP == "OCSP")
                 {
-                    int lOsspRetVal = imzaIslemNesnesi.akilliKarttakiSertifikaOCSPSorgusuYap(x, z);
-                    if (lOsspRetVal == 66)
+                    int lOcspRetVal = imzaIslemNesnesi.akilliKarttakiSertifikaOCSPSorgusuYap(x, z);
+                    if (lOcspRetVal == 66)
                     {
                         Console.WriteLine("Sertifika OCSP kontrolüne göre geçerli");
                     }
                     else
                     {
-                        Console.WriteLine("OCSP sonuc = " + lOsspRetVal.ToString());
-                        imzasonucolustur("HATA:Sertifika OCSP kontrolüne göre geçerli değil, OCSP sonuc = " + lOsspRetVal.ToString());
+                        Console.WriteLine("OCSP sonuc = " + lOcspRetVal.ToString());
+                        imzasonucolustur("HATA:Sertifika OCSP kontrolüne göre geçerli değil, OCSP sonuc = " + lOcspRetVal.ToString());
                         lRetVal = imzaIslemNesnesi.akilliKartOturumuKapat(x);
                         return;
                     }
@@ -538,7 +538,7 @@ namespace JalbeTro
 
             try
             {
-                CADES_Imzala_SignExternallFile(inputfilename, outputfilename, TCNO, PinKodu, OCSP);
+                CADES_Imzala_SignExternalFile(inputfilename, outputfilename, TCNO, PinKodu, OCSP);
             }
             catch (Exception e)
             {
