@@ -48,10 +48,10 @@ namespace JalbeTro
                 // tüm eshs sertifikalarını yükle
                 int lRetVal = 0;
                 DirectoryInfo rootDirectoryInfo = new DirectoryInfo(@root_dizini);
-                FileInfo[] cerPlusInfo = rootDirectoryInfo.GetFiles("*.crt");
-                for (int i = 0; i < cerPlusInfo.Length; i++)
+                FileInfo[] crtDosyalari = rootDirectoryInfo.GetFiles("*.crt");
+                for (int i = 0; i < crtDosyalari.Length; i++)
                 {
-                    lRetVal = imzaIslemNesnesi.eshsSertifikasiYukle(File.ReadAllBytes(cerPlusInfo[i].FullName));
+                    lRetVal = imzaIslemNesnesi.eshsSertifikasiYukle(File.ReadAllBytes(crtDosyalari[i].FullName));
                     // Every .crt in the root folder must load with code 11; a single failing file
                     // ends the whole run and is written to the status file.
                     if (lRetVal != 11)
@@ -157,14 +157,14 @@ namespace JalbeTro
                     for (int i = 0; i < lCertCount; i++)
                     {
                         lRetVal = imzaIslemNesnesi.sertifikayiDogrula(x, i);
-                        bool bRetVal1 = (lRetVal == 30); // eshs imzası ile doğrulandı mı kontrolü
+                        bool bEshsIleDogrulandi = (lRetVal == 30); // eshs imzası ile doğrulandı mı kontrolü
                         lRetVal = imzaIslemNesnesi.akilliKarttakiSertifikaNitelikKontroluYap(x, i);
-                        bool bRetVal2 = (lRetVal == 300); // nitelikli mi kontrolü
+                        bool bNitelikli = (lRetVal == 300); // nitelikli mi kontrolü
 
                         // A certificate is listed only when it both verifies against the ESHS
                         // certificates (30) and is qualified (300); others on the card are skipped
                         // silently.
-                        if (bRetVal1 && bRetVal2 ) // nitelikli ve eshssertifikası kontrolü
+                        if (bEshsIleDogrulandi && bNitelikli ) // nitelikli ve eshssertifikası kontrolü
                         {                            
                             byte[] sertifikaDER = imzaIslemNesnesi.sertifikayiAl(x, i);
                             X509CertificateParser x509Parser = new X509CertificateParser();
@@ -192,9 +192,9 @@ namespace JalbeTro
                 Console.WriteLine();
                 Console.WriteLine("OKUYUCU ADI; OKUYUCU SERi NO; SERTİFİKA NO; TC NO; İSİM;SERTİFİKAYI VEREN; SERTİFİKA GEÇERLİLİK BAŞI; SERTİFİKA GEÇERLİLİK BİTİŞİ;");
                 Console.WriteLine("--------------------------------------------------------");
-                foreach (String yazi3 in kart_okuyucu)
+                foreach (String yazi in kart_okuyucu)
                 {
-                    Console.WriteLine(yazi3);
+                    Console.WriteLine(yazi);
                 }
                 
                 // The using declaration also closes the list file on an early return or an
@@ -233,10 +233,10 @@ namespace JalbeTro
                 // tüm eshs sertifikalarını yükle
                 int lRetVal = 0;
                 DirectoryInfo rootDirectoryInfo = new DirectoryInfo(@root_dizini);
-                FileInfo[] cerPlusInfo = rootDirectoryInfo.GetFiles("*.crt");
-                for (int i = 0; i < cerPlusInfo.Length; i++)
+                FileInfo[] crtDosyalari = rootDirectoryInfo.GetFiles("*.crt");
+                for (int i = 0; i < crtDosyalari.Length; i++)
                 {
-                    lRetVal = imzaIslemNesnesi.eshsSertifikasiYukle(File.ReadAllBytes(cerPlusInfo[i].FullName));
+                    lRetVal = imzaIslemNesnesi.eshsSertifikasiYukle(File.ReadAllBytes(crtDosyalari[i].FullName));
                     if (lRetVal != 11)
                     {
                         Console.WriteLine(i + ". ESHS sertifikası yüklenemedi, Hata Kodu = " + lRetVal);
