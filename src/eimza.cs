@@ -47,7 +47,7 @@ namespace JalbeTro
 
                 // tüm eshs sertifikalarını yükle
                 int lRetVal = 0;
-                DirectoryInfo rootDirectoryInfo = new DirectoryInfo(@root_dizini);
+                DirectoryInfo rootDirectoryInfo = new DirectoryInfo(root_dizini);
                 FileInfo[] crtDosyalari = rootDirectoryInfo.GetFiles("*.crt");
                 for (int i = 0; i < crtDosyalari.Length; i++)
                 {
@@ -219,7 +219,6 @@ namespace JalbeTro
         {
             ImzaIslemNesnesi imzaIslemNesnesi = new ImzaIslemNesnesi();
             int usedSlotIndex = 0;
-            String pinKodu = PinKodu;
 
             String root_dizini = eimza.getApplicationFolder() + "root";
             try
@@ -232,7 +231,7 @@ namespace JalbeTro
 
                 // tüm eshs sertifikalarını yükle
                 int lRetVal = 0;
-                DirectoryInfo rootDirectoryInfo = new DirectoryInfo(@root_dizini);
+                DirectoryInfo rootDirectoryInfo = new DirectoryInfo(root_dizini);
                 FileInfo[] crtDosyalari = rootDirectoryInfo.GetFiles("*.crt");
                 for (int i = 0; i < crtDosyalari.Length; i++)
                 {
@@ -454,7 +453,7 @@ namespace JalbeTro
                 }
                 // The PIN is sent only after validity and qualification checks pass, so a rejected
                 // certificate never consumes a PIN attempt.
-                lRetVal = imzaIslemNesnesi.akilliKartLogin(x, pinKodu);
+                lRetVal = imzaIslemNesnesi.akilliKartLogin(x, PinKodu);
                 if (lRetVal != 11)
                 {
                     Console.WriteLine("Karta PIN ile login başarısız");
@@ -463,12 +462,12 @@ namespace JalbeTro
                     return;
                 }
 
-                byte[] inputData = File.ReadAllBytes(@inputfilename);
+                byte[] inputData = File.ReadAllBytes(inputfilename);
 
                 byte[] signedData = imzaIslemNesnesi.imzaOlustur(x, z, inputData);
                 if (signedData != null)
                 {
-                    File.WriteAllBytes(@outputfilename, signedData);
+                    File.WriteAllBytes(outputfilename, signedData);
                     Console.WriteLine("İmza dosyası kaydedildi");
                 }
                 else
@@ -519,7 +518,7 @@ namespace JalbeTro
 
         public static void CADES_Imzala(String inputfilename, String outputfilename, String TCNO, String PinKodu, String OCSP)
         {
-            RalreniaLogoYaz(); ;//Logo başlığı
+            RalreniaLogoYaz(); //Logo başlığı
             System.IO.File.Delete(getUserHomeDirectory() + @"\imzasonuc.txt");
             Console.WriteLine("");
             Console.WriteLine("İmzalanacak Dosya: " + inputfilename);
@@ -593,18 +592,18 @@ namespace JalbeTro
             if (args.Length > 5 && args[0] == "imzala")
             {
 
-                CADES_Imzala(@args[1], @args[2], args[3], args[4], args[5]); 
+                CADES_Imzala(args[1], args[2], args[3], args[4], args[5]); 
             }
 
             else if (args.Length > 4 && args[0] == "imzala")
             {
 
-                CADES_Imzala(@args[1], @args[2], args[3], args[4], "");
+                CADES_Imzala(args[1], args[2], args[3], args[4], "");
             }            
             else if (args.Length > 3 && args[0] == "imzala")
             {
 
-                CADES_Imzala(@args[1], @args[2], args[3], "", "");
+                CADES_Imzala(args[1], args[2], args[3], "", "");
             }            
             else if (args.Length == 1 && args[0] == "kartlistele")
             {
